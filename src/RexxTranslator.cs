@@ -267,7 +267,8 @@ internal sealed class RexxTranslator
             }
             else if (token == "=" || token == "==") tokens.Add("==");
             else if (token == "\\=" || token == "<>") tokens.Add("!=");
-            else tokens.Add(token);
+            // A whole number is written as a C double, so / divides exactly as in REXX.
+            else tokens.Add(token.All(char.IsDigit) ? token + ".0" : token);
         }
         if (tokens.Count == 0) Fail("Expected a numeric expression.", line);
         var result = string.Join(" ", tokens);
