@@ -327,17 +327,24 @@ internal sealed class RexxTranslator
                     output.Append(pad).AppendLine("}");
                     break;
                 case RexxDo loop when loop.Name is not null:
-                    // The step's sign chooses the comparison, so a negative BY counts down to the
-                    // end value. A step of 0 never ends the loop unless the body exits.
-                    output.Append(pad).Append("for (double rx_index_").Append(loop.Name).Append(" = ").Append(loop.Start).Append("; ")
-                        .Append(loop.Step).Append(" >= 0 ? rx_index_").Append(loop.Name).Append(" <= ").Append(loop.Finish).Append(" : rx_index_").Append(loop.Name).Append(" >= ").Append(loop.Finish)
-                        .Append("; rx_index_").Append(loop.Name).Append(" += ").Append(loop.Step).AppendLine(")");
+                    // Start, end and step are evaluated once, before the first pass, in a block of
+                    // their own. The step's sign chooses the comparison, so a negative BY counts
+                    // down to the end value. A step of 0 never ends the loop unless the body exits.
                     output.Append(pad).AppendLine("{");
+                    output.Append(pad).Append("    double rx_index_").Append(loop.Name).Append(" = ").Append(loop.Start)
+                        .Append(", rx_to_").Append(loop.Name).Append(" = ").Append(loop.Finish)
+                        .Append(", rx_by_").Append(loop.Name).Append(" = ").Append(loop.Step).AppendLine(";");
+                    output.Append(pad).Append("    for (; rx_by_").Append(loop.Name).Append(" >= 0 ? rx_index_").Append(loop.Name).Append(" <= rx_to_").Append(loop.Name).Append(" : rx_index_").Append(loop.Name).Append(" >= rx_to_").Append(loop.Name)
+                        .Append("; rx_index_").Append(loop.Name).Append(" += rx_by_").Append(loop.Name).AppendLine(")");
+                    output.Append(pad).AppendLine("    {");
                     // The loop index is copied into the REXX variable at the top of each pass, so
                     // the body sees the current value as text and assignments to it are
-                    // overwritten next pass.
-                    output.Append(pad).Append("    (void)snprintf(rx_var_").Append(loop.Name).Append(", sizeof rx_var_").Append(loop.Name).Append(", \"%.15g\", rx_index_").Append(loop.Name).AppendLine(");");
-                    Emit(output, loop.Body, indent + 1);
+                    // overwritten next pass. After the loop it holds the value that ended it.
+                    var copy = $"(void)snprintf(rx_var_{loop.Name}, sizeof rx_var_{loop.Name}, \"%.15g\", rx_index_{loop.Name});";
+                    output.Append(pad).Append("        ").AppendLine(copy);
+                    Emit(output, loop.Body, indent + 2);
+                    output.Append(pad).AppendLine("    }");
+                    output.Append(pad).Append("    ").AppendLine(copy);
                     output.Append(pad).AppendLine("}");
                     break;
                 case RexxRawBlock block:

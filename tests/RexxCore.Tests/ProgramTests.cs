@@ -36,9 +36,12 @@ public class ProgramTests
           i = i + 1
         END
         SAY i
-        DO j = 1 TO 3
+        top = 3
+        DO j = 1 TO top
           SAY j
+          top = 1
         END
+        SAY j
         DO k = 6 TO 1 BY -2
           SAY k
         END
@@ -59,7 +62,7 @@ public class ProgramTests
         File.WriteAllText(Path.Combine(dir, "all.c"), c);
         Assert.Equal((0, ""), Run(dir, "cc", "-o all all.c"));
 
-        Assert.Equal((3, "It's \"REXX\"\n\nHello 42 UNSET\n1.5 1\none and a half\nsmall\nnot negative\n3\n1\n2\n3\n6\n4\n2\nin a block\n"),
+        Assert.Equal((3, "It's \"REXX\"\n\nHello 42 UNSET\n1.5 1\none and a half\nsmall\nnot negative\n3\n1\n2\n3\n4\n6\n4\n2\nin a block\n"),
             Run(dir, Path.Combine(dir, "all"), ""));
     }
 
