@@ -294,7 +294,8 @@ internal sealed class RexxTranslator
                         if (!first) output.Append(pad).AppendLine("fputc(' ', stdout);");
                         if (part.Literal) output.Append(pad).Append("fputs(").Append(part.Text).AppendLine(", stdout);");
                         else if (part.Variable) output.Append(pad).Append("fputs(rx_var_").Append(part.Text).AppendLine(", stdout);");
-                        else if (part.Numeric) output.Append(pad).Append("printf(\"%.15g\", (double)(").Append(part.Text).AppendLine("));");
+                        // A number is printed as written, as REXX does, and never read as C (010 is not octal).
+                        else if (part.Numeric) output.Append(pad).Append("fputs(").Append(CQuote(part.Text.ToUpperInvariant())).AppendLine(", stdout);");
                         first = false;
                     }
                     output.Append(pad).AppendLine("fputc('\\n', stdout);");

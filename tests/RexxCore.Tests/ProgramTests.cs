@@ -15,7 +15,7 @@ public class ProgramTests
         SAY
         greeting = "Hello"
         copy = greeting
-        SAY copy 42 unset
+        SAY copy 042 unset
         n = (2 + 3) * 4 / 8 - 1
         big = n > 1
         SAY n big
@@ -62,7 +62,7 @@ public class ProgramTests
         File.WriteAllText(Path.Combine(dir, "all.c"), c);
         Assert.Equal((0, ""), Run(dir, "cc", "-o all all.c"));
 
-        Assert.Equal((3, "It's \"REXX\"\n\nHello 42 UNSET\n1.5 1\none and a half\nsmall\nnot negative\n3\n1\n2\n3\n4\n6\n4\n2\nin a block\n"),
+        Assert.Equal((3, "It's \"REXX\"\n\nHello 042 UNSET\n1.5 1\none and a half\nsmall\nnot negative\n3\n1\n2\n3\n4\n6\n4\n2\nin a block\n"),
             Run(dir, Path.Combine(dir, "all"), ""));
     }
 
