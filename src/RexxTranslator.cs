@@ -103,11 +103,11 @@ internal sealed class RexxTranslator
                 continue;
             }
 
-            var anyThen = Regex.Match(text, @"^IF\s+(?<condition>.+?)\s+THEN\s+(?<body>.+)$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
-            if (anyThen.Success)
+            var ifThen = Regex.Match(text, @"^IF\s+(?<condition>.+?)\s+THEN\s+(?<body>.+)$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
+            if (ifThen.Success)
             {
-                var cond = NumericExpression(anyThen.Groups["condition"].Value, lineNumber);
-                var thenText = anyThen.Groups["body"].Value.Trim();
+                var cond = NumericExpression(ifThen.Groups["condition"].Value, lineNumber);
+                var thenText = ifThen.Groups["body"].Value.Trim();
                 _line++;
                 // THEN DO must be the whole body text for a block to be parsed; any other text is
                 // parsed as a single simple statement on the same line.
