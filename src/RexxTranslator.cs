@@ -366,9 +366,9 @@ internal sealed class RexxTranslator
         var result = new StringBuilder();
         var inComment = false;
         var quote = '\0';
-        // Counts newlines seen so far, giving the one-based line for comment errors and for the
-        // start of a string.
-        var commentLine = 1;
+        // The one-based line being read, counted by newlines; it gives the line for comment errors
+        // and for the start of a string.
+        var currentLine = 1;
         var stringLine = 1;
         for (var i = 0; i < normalized.Length; i++)
         {
@@ -377,7 +377,7 @@ internal sealed class RexxTranslator
             {
                 if (quote != '\0') Fail("Rexx string literals cannot span lines.", stringLine);
                 result.Append(c);
-                commentLine++;
+                currentLine++;
             }
             else if (inComment)
             {
@@ -403,7 +403,7 @@ internal sealed class RexxTranslator
             else if (c is '"' or '\'')
             {
                 quote = c;
-                stringLine = commentLine;
+                stringLine = currentLine;
                 result.Append(c);
             }
             else if (c == '/' && i + 1 < normalized.Length && normalized[i + 1] == '*')
@@ -414,7 +414,7 @@ internal sealed class RexxTranslator
             }
             else result.Append(c);
         }
-        if (inComment) Fail("Unterminated Rexx comment.", commentLine);
+        if (inComment) Fail("Unterminated Rexx comment.", currentLine);
         if (quote != '\0') Fail("Unterminated Rexx string literal.", stringLine);
         return result.ToString();
     }
