@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace RexxCore;
 
-/* Primitive REXX DO is support for explicit compound statements. */
+/* A bare REXX DO … END: its statements form one compound statement. */
 internal sealed record RexxRawBlock(
     IReadOnlyList<RexxStatement> Body
 ) : RexxStatement;

@@ -98,7 +98,7 @@ internal sealed class RexxTranslator
             {
                 // A bare DO groups statements until its END, and the group is emitted inline with
                 // no braces of its own.
-                _line++; // primitive DO as a compound statement; an END token may appear on the following line.
+                _line++;
                 statements.Add(new RexxRawBlock(ParseBlock(true)));
                 continue;
             }
