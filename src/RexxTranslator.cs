@@ -253,7 +253,7 @@ internal sealed class RexxTranslator
             if (char.IsWhiteSpace(expression[index])) { index++; continue; }
             // Alternation order matters: two-character operators come before the single-character
             // set so that <= is not split into < and =.
-            var m = Regex.Match(expression[index..], @"^(?:\d+(?:\.\d*)?|\.\d+)(?:[eE][+-]?\d+)?|^[A-Za-z_][A-Za-z0-9_]*|^(?:<=|>=|<>|\\=|==|[()+*/<>=-])|^\+");
+            var m = Regex.Match(expression[index..], @"^(?:\d+(?:\.\d*)?|\.\d+)(?:[eE][+-]?\d+)?|^[A-Za-z_][A-Za-z0-9_]*|^(?:<=|>=|<>|\\=|==|[()+*/<>=-])");
             if (!m.Success) Fail($"Unsupported numeric expression near '{expression[index..]}'.", line);
             var token = m.Value;
             index += token.Length;
